@@ -1,0 +1,51 @@
+using System;
+using System.DirectoryServices.AccountManagement;
+using System.Security.Principal;
+
+namespace Obrefen.CalveLor.JMFService.Identity
+{
+	public class IdentityUtil
+	{
+		public static Boolean IsUserAdministrator()
+		{
+			Boolean isAdmin = false;
+			try
+			{
+				WindowsIdentity winIdCurrent = WindowsIdentity.GetCurrent();
+				WindowsPrincipal principal = new WindowsPrincipal(winIdCurrent);
+				isAdmin = (principal.IsInRole(WindowsBuiltInRole.Administrator));
+			}
+			catch (UnauthorizedAccessException)
+			{
+			}
+			catch (Exception)
+			{
+			}
+			return isAdmin;
+		}
+
+		public static Boolean IsUserAdministrator_deprecated()
+		{
+			Boolean isAdmin = false;
+			using (PrincipalContext context = new PrincipalContext(ContextType.Machine))
+			{
+				try
+				{
+					UserPrincipal user = UserPrincipal.Current;
+					GroupPrincipal administrators = GroupPrincipal.FindByIdentity(context, "Administrators");
+					GroupPrincipal backupOperators = GroupPrincipal.FindByIdentity(context, "Backup Operators");
+					if (user.IsMemberOf(administrators) || user.IsMemberOf(backupOperators))
+					{
+						isAdmin = true;
+					}
+				}
+				catch (Exception)
+				{
+				}
+			}
+			//No luck return isAdmin as it was initialized
+			return isAdmin;
+		}
+
+	}
+}

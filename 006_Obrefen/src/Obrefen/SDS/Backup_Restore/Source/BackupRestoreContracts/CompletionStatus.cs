@@ -1,0 +1,10 @@
+namespace Obrefen.CalveLor.BackupRestore
+{
+    public enum CompletionStatus
+    {
+        CompletedSuccessfully,
+        CompletedWithWarnings,
+        CompletedWithErrors,
+        Canceled
+    }
+}

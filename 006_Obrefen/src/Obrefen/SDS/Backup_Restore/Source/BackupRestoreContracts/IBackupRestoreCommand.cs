@@ -1,0 +1,8 @@
+namespace Obrefen.CalveLor.BackupRestore
+{
+    public interface IBackupRestoreCommand
+    {
+        void Do();
+        void UnDo();
+    }
+}

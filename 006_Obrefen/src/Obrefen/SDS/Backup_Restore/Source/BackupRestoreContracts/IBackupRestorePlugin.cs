@@ -1,0 +1,9 @@
+using System;
+
+namespace Obrefen.CalveLor.BackupRestore
+{
+    public interface IBackupRestorePlugin
+    {
+        Action<IExecutionContext> GetAction(string name);
+    }
+}
