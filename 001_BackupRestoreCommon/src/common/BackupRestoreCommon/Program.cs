@@ -54,7 +54,11 @@ namespace Obrefen.CalveLor.BackupRestore
 			{
                 program.GetSettings(args);
                 program.Initialize();
-				program.Execute();
+                // A validation run ends with Initialize's own result
+                if (!program.actualSettings.Validate)
+                {
+				    program.Execute();
+                }
 			}
 			catch (Exception)
 			{
