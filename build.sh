@@ -4,9 +4,10 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 mkdir -p out
-for lib in kernel32; do
+for lib in kernel32 naadmin; do
     gcc -shared -fPIC -Wall -o out/lib$lib.so stubs/$lib.c
 done
+cp stubs/PAOverride.exe out/
 dotnet build BackupRestoreSuite.slnx -nologo -v quiet
 if [ "${1:-}" = "test" ]; then
     dotnet test tests/BackupRestoreSuite.Tests.csproj -nologo
