@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 mkdir -p out
-for lib in kernel32 naadmin; do
+for lib in kernel32 naadmin NTSystem; do
     gcc -shared -fPIC -Wall -o out/lib$lib.so stubs/$lib.c
 done
 cp stubs/PAOverride.exe out/

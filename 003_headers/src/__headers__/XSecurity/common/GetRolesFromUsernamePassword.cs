@@ -27,6 +27,7 @@ namespace com.obrefen.security.common
 		/// </summary>
 		/// <param name="context">XSerializationContext</param>
 		public GetRolesFromUsernamePassword(XSerializationContext context)
+			: base(context)
 		{
 			username = (string) context.read();
 			password = ((string) context.read()).ToCharArray();
