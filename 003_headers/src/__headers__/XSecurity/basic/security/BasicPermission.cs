@@ -42,7 +42,7 @@ namespace com.obrefen.basic.security
 	  /// </returns>
 	  public override bool implies(Permission p)
 	  {
-      if (p==null || p.GetType().GUID != GetType().GUID)
+      if (p==null || p.GetType() != GetType())
         return false;
 
       BasicPermission that = (BasicPermission)p;
@@ -103,7 +103,7 @@ namespace com.obrefen.basic.security
 			  return true;
 		  }
 
-      if (obj == null || obj.GetType().GUID != GetType().GUID)
+      if (obj == null || obj.GetType() != GetType())
 		  {
 			  return false;
 		  }

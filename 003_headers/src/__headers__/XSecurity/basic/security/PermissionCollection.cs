@@ -136,7 +136,7 @@ namespace com.obrefen.basic.security
 
       if (perms.Count == 0)
         permClass = bp.GetType();
-      else if (bp.GetType().GUID != permClass.GUID)
+      else if (bp.GetType() != permClass)
         throw new ArgumentException("invalid permission: " + permission);
       
       if (perms.Contains(bp.getName()))
@@ -165,7 +165,7 @@ namespace com.obrefen.basic.security
 
       BasicPermission bp = (BasicPermission)permission;
 
-      if (permClass == null || bp.GetType().GUID != permClass.GUID)
+      if (permClass == null || bp.GetType() != permClass)
         return false;
 
       if (all_allowed)

@@ -58,7 +58,7 @@ namespace com.obrefen.basic.security
         return true;
       }
 
-      if (obj == null || obj.GetType().GUID != GetType().GUID)
+      if (obj == null || obj.GetType() != GetType())
       {
         return false;
       }
