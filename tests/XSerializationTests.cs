@@ -107,10 +107,16 @@ namespace BackupRestoreSuite.Tests
             finally
             {
                 channel.stopListener();
-                // One more connection lets the listener thread see that it was stopped
-                using (var client = new TcpClient())
+                // One more connection lets a listener thread still in Accept see that it was stopped
+                try
                 {
-                    client.Connect(IPAddress.Loopback, port);
+                    using (var client = new TcpClient())
+                    {
+                        client.Connect(IPAddress.Loopback, port);
+                    }
+                }
+                catch (SocketException)
+                {
                 }
             }
         }
