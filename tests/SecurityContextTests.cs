@@ -52,10 +52,7 @@ namespace BackupRestoreSuite.Tests
         [Fact]
         public void TheSecurityServiceAnswersOverLoopback()
         {
-            var finder = new TcpListener(IPAddress.Loopback, 0);
-            finder.Start();
-            int port = ((IPEndPoint)finder.LocalEndpoint).Port;
-            finder.Stop();
+            int port = TestSupport.FreePort();
             var psi = new ProcessStartInfo("mono", string.Format("\"{0}\" {1} alice=Admin bob=Operator",
                 Path.Combine(TestSupport.OutDir, "SecurityService.exe"), port));
             psi.UseShellExecute = false;

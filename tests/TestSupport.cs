@@ -29,6 +29,16 @@ namespace BackupRestoreSuite.Tests
             return dir;
         }
 
+        /// <summary>A loopback port that nothing listens on</summary>
+        public static int FreePort()
+        {
+            var finder = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            finder.Start();
+            int port = ((System.Net.IPEndPoint)finder.LocalEndpoint).Port;
+            finder.Stop();
+            return port;
+        }
+
         /// <summary>Start one of out/'s programs with mono, as its user does.</summary>
         public static RunResult Run(string exe, IDictionary<string, string> env, params string[] args)
         {

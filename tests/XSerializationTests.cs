@@ -87,10 +87,7 @@ namespace BackupRestoreSuite.Tests
         [Fact]
         public void ChannelSendsToAListenerOnLoopback()
         {
-            var finder = new TcpListener(IPAddress.Loopback, 0);
-            finder.Start();
-            int port = ((IPEndPoint)finder.LocalEndpoint).Port;
-            finder.Stop();
+            int port = TestSupport.FreePort();
             CommunicationsChannel channel = CommunicationsChannelImpl.getInstance();
             channel.startListener(port, new Echo());
             try
