@@ -92,13 +92,7 @@ namespace BackupRestoreSuite.Tests
             channel.startListener(port, new Echo());
             try
             {
-                // The listener thread starts listening a moment after startListener returns
-                StringCollection answer = null;
-                for (int attempt = 0; answer == null && attempt < 50; attempt++)
-                {
-                    System.Threading.Thread.Sleep(100);
-                    answer = channel.send("localhost", port, new StringCollection { "one", "two" });
-                }
+                StringCollection answer = channel.send("localhost", port, new StringCollection { "one", "two" });
                 Assert.Equal(new[] { "ONE", "TWO" }, new[] { answer[0], answer[1] });
             }
             finally

@@ -40,8 +40,6 @@ namespace com.obrefen.security.service
             }
             int port = int.Parse(args[0]);
             CommunicationsChannelImpl.getInstance().startListener(port, service);
-            // The listener thread starts listening a moment after startListener returns
-            System.Threading.Thread.Sleep(300);
             Console.WriteLine("Listening on 127.0.0.1:{0}", port);
         }
 

@@ -151,6 +151,7 @@ namespace com.obrefen.comm
 			ss = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp );
 			IPEndPoint endpoint = new IPEndPoint( IPAddress.Loopback, port );
 			ss.Bind(endpoint);
+			ss.Listen(1); // accept connections from now on, not only once the thread runs
 			this.callback = callback;
 			t = new Thread(new ThreadStart(run));
 			t.Name = "CommChannel";
