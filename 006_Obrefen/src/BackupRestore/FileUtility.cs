@@ -56,8 +56,6 @@ namespace Obrefen.CalveLor.BackupRestore
         /// </summary>
         public static void CopyFile(string sourceFilePath, string destDir, bool overwrite)
         {
-            sourceFilePath = StripQuotes(sourceFilePath);
-            destDir = StripQuotes(destDir);
             if (!File.Exists(sourceFilePath))
             {
                 throw new FileNotFoundException(
