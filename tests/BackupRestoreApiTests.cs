@@ -9,7 +9,7 @@ namespace BackupRestoreSuite.Tests
     /// <summary>
     /// IBackupRestore as DalneLinUtilities drives it: BackupRestore.getInstance() in this process.
     /// </summary>
-    public class BackupRestoreApiTests : IDisposable
+    public class BackupRestoreApiTests : ProductFolderTest
     {
         private class RecordingMonitor : IBackupRestoreMonitor
         {
@@ -29,24 +29,11 @@ namespace BackupRestoreSuite.Tests
             public void OperationFailed(int status, string statusMsg) { }
         }
 
-        private readonly string root = TestSupport.NewFolder();
-        private readonly string installDir;
         private readonly string config;
-        private readonly string previousTemp = Environment.GetEnvironmentVariable("TEMP");
 
         public BackupRestoreApiTests()
         {
-            installDir = Path.Combine(root, "inst");
-            Directory.CreateDirectory(installDir);
-            File.WriteAllText(Path.Combine(installDir, "data.txt"), "precious");
             config = BackupRestoreJobTests.WriteConfig(root, BackupRestoreJobTests.ProductTargets);
-            Environment.SetEnvironmentVariable("TEMP", root);
-        }
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("TEMP", previousTemp);
-            Directory.Delete(root, true);
         }
 
         [Fact]

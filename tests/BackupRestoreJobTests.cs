@@ -11,7 +11,7 @@ namespace BackupRestoreSuite.Tests
     /// BackupRestore.exe started with mono on a product that the test defines in a copy of the
     /// shipped BackupRestoreConfig.xml.
     /// </summary>
-    public class BackupRestoreJobTests : IDisposable
+    public class BackupRestoreJobTests : ProductFolderTest
     {
         internal const string ProductTargets = @"
     <target name='demo'>
@@ -27,23 +27,14 @@ namespace BackupRestoreSuite.Tests
     <target name='b' dependencies='a'><modules><module purpose='backup'>echo b</module></modules></target>
 ";
 
-        private readonly string root = TestSupport.NewFolder();
-        private readonly string installDir;
         private readonly string config;
 
         public BackupRestoreJobTests()
         {
-            installDir = Path.Combine(root, "inst");
             Directory.CreateDirectory(Path.Combine(installDir, "fonts"));
-            File.WriteAllText(Path.Combine(installDir, "data.txt"), "precious");
             File.WriteAllText(Path.Combine(installDir, "fonts", "a.ttf"), "font");
             File.WriteAllText(Path.Combine(installDir, "cpa.jar"), "jar");
             config = WriteConfig(root, ProductTargets);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(root, true);
         }
 
         /// <summary>The shipped configuration with the given targets added</summary>

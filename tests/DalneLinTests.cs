@@ -12,26 +12,9 @@ namespace BackupRestoreSuite.Tests
     /// DalneLinUtilities under Xvfb: the example program, the dialogs (answered by DialogDriver),
     /// the launchers and the options.
     /// </summary>
-    public class DalneLinTests : IDisposable
+    public class DalneLinTests : ProductFolderTest
     {
-        private readonly string root = TestSupport.NewFolder();
-        private readonly string installDir;
-        private readonly string previousTemp = Environment.GetEnvironmentVariable("TEMP");
         private readonly string today = DateTime.Now.ToString("yyyyMMdd");
-
-        public DalneLinTests()
-        {
-            installDir = Path.Combine(root, "inst");
-            Directory.CreateDirectory(installDir);
-            File.WriteAllText(Path.Combine(installDir, "data.txt"), "precious");
-            Environment.SetEnvironmentVariable("TEMP", root);
-        }
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("TEMP", previousTemp);
-            Directory.Delete(root, true);
-        }
 
         [Fact]
         public void ExampleBacksUpAndRestoresWithItsProgressWindow()
