@@ -22,6 +22,7 @@ namespace BackupRestoreSuite.Tests
     </target>
     <target name='cpa'><modules><module purpose='backup'>Exec::CPA</module></modules></target>
     <target name='ext'><modules><module purpose='backup'>/bin/sh -c ""exit 3""</module></modules></target>
+    <target name='noisy'><modules><module purpose='backup'>/bin/sh -c ""head -c 200000 /dev/zero | tr '\0' e 1>&amp;2""</module></modules></target>
     <target name='broken'><modules><module purpose='backup'>copy ${installDir}/nofile ${dataDir};echo after the failure</module></modules></target>
     <target name='a' dependencies='b'><modules><module purpose='backup'>echo a</module></modules></target>
     <target name='b' dependencies='a'><modules><module purpose='backup'>echo b</module></modules></target>
@@ -97,6 +98,17 @@ namespace BackupRestoreSuite.Tests
             Assert.Equal(0, r.ExitCode);
             Assert.Contains("Completed restore with no problems.", r.Output);
             Assert.Equal("precious", File.ReadAllText(Path.Combine(installDir, "data.txt")));
+
+            // An entry that leads out of the work area is not written there
+            string stray = Path.Combine(root, "stray.zip");
+            using (var archive = ZipFile.Open(stray, ZipArchiveMode.Create))
+            {
+                archive.CreateEntry("../../escaped.txt");
+            }
+            var refused = Run("--operation=restore", "--product=demo", "--saveFile=" + stray);
+            Assert.Equal(220, refused.ExitCode);
+            Assert.Contains("Zip entry ../../escaped.txt of " + stray + " lies outside", refused.Output);
+            Assert.False(File.Exists(Path.Combine(root, "escaped.txt")));
         }
 
         [Fact]
@@ -153,6 +165,11 @@ namespace BackupRestoreSuite.Tests
             Assert.Equal(100, r.ExitCode);
             Assert.Contains("Failed executing command \"/bin/sh\".  Error is: 3", r.Output);
             Assert.Contains("Completed (backup) with bright-side problems", r.Output);
+
+            // A command that fills its error pipe runs to its end
+            var noisy = Run("--operation=backup", "--product=noisy", "--saveFile=" + Path.Combine(root, "n.zip"));
+            Assert.Equal(0, noisy.ExitCode);
+            Assert.Contains(new string('e', 200000), noisy.Output);
         }
 
         [Fact]

@@ -64,13 +64,19 @@ namespace BackupRestoreSuite.Tests
         {
             var cfg = new BackupRestoreConfiguration("rules",
                 EchoTarget("top", "mid"), EchoTarget("mid", "low"), EchoTarget("low", null),
-                EchoTarget("x", "y"), EchoTarget("y", "x"));
+                EchoTarget("x", "y"), EchoTarget("y", "x"), EchoTarget("diamond", "mid,low"));
             var factory = new BaseActionFactory(NewSettings("s.zip"));
             var ec = new RecordingContext();
 
             cfg.GetActions(factory, "top", "backup").ForEach(a => a(ec));
 
             Assert.Equal(new[] { "echo low", "echo mid", "echo top" }, ec.Commands.Where(c => c.StartsWith("echo")));
+            Assert.Empty(factory.MissingReferences);
+
+            // A dependency shared by a target and its other dependency is no cycle
+            ec = new RecordingContext();
+            cfg.GetActions(factory, "diamond", "backup").ForEach(a => a(ec));
+            Assert.Equal(new[] { "echo low", "echo mid", "echo diamond" }, ec.Commands.Where(c => c.StartsWith("echo")));
             Assert.Empty(factory.MissingReferences);
 
             cfg.GetActions(factory, "x", "backup");
@@ -130,7 +136,7 @@ namespace BackupRestoreSuite.Tests
         [Fact]
         public void ToolConfigurationSurvivesSaveAndRead()
         {
-            var saved = new ToolConfiguration("tools", new ProductDescription("demo", "Demo product", "base",
+            var saved = new ToolConfiguration("tools", new ProductDescription("demo", "Demo product", "base, extra",
                 new ComponentDescription("db", new ModuleDescription("backup", "1.2", "dump.exe", "SWA"))));
             string path = Path.Combine(root, "tools.xml");
             saved.Save(path);
@@ -141,6 +147,12 @@ namespace BackupRestoreSuite.Tests
             Assert.Equal(new[] { "demo" }, read.ProductNames);
             IProductDescription product = read.GetProductDescription("demo");
             Assert.Equal("Demo product", product.Description);
+            var dependencies = new List<string>();
+            for (IEnumerator<string> e = product.Dependencies; e.MoveNext(); )
+            {
+                dependencies.Add(e.Current);
+            }
+            Assert.Equal(new[] { "base", "extra" }, dependencies);
             IEnumerator<IModuleDescription> modules = product.GetComponentDescription("db").Modules;
             Assert.True(modules.MoveNext());
             Assert.Equal("dump.exe", modules.Current.Cmd);
@@ -150,7 +162,7 @@ namespace BackupRestoreSuite.Tests
         [Fact]
         public void SimplifiedConfigurationSurvivesSaveAndRead()
         {
-            var saved = new SimplifiedConfiguration("simple", EchoTarget("Top", "low"), EchoTarget("low", null));
+            var saved = new SimplifiedConfiguration("simple", EchoTarget("Top", "mid,low"), EchoTarget("mid", "low"), EchoTarget("low", null));
             string path = Path.Combine(root, "simple.xml");
             saved.Save(path);
 
@@ -158,11 +170,13 @@ namespace BackupRestoreSuite.Tests
 
             Assert.Equal("simple", read.Description);
             Target top = read.Targets.Single(t => t.Name == "top");
-            Assert.Equal(new[] { "low" }, top.Dependencies);
+            Assert.Equal(new[] { "mid", "low" }, top.Dependencies);
             Assert.Equal("echo Top", top.Modules[0].Cmd);
             var ec = new RecordingContext();
-            read.GetActions(new BaseActionFactory(NewSettings("s.zip")) { Plugins = new Dictionary<string, PluginDescriptor>() }, "top", "backup").ForEach(a => a(ec));
-            Assert.Equal(new[] { "echo low", "echo Top" }, ec.Commands.Where(c => c.StartsWith("echo")));
+            var factory = new BaseActionFactory(NewSettings("s.zip")) { Plugins = new Dictionary<string, PluginDescriptor>() };
+            read.GetActions(factory, "top", "backup").ForEach(a => a(ec));
+            Assert.Equal(new[] { "echo low", "echo mid", "echo Top" }, ec.Commands.Where(c => c.StartsWith("echo")));
+            Assert.Empty(factory.MissingReferences);
         }
     }
 }

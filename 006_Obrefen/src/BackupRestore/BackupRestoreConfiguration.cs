@@ -215,6 +215,7 @@ namespace Obrefen.CalveLor.BackupRestore
             List<string> pendingTargetNames = new List<string>(); // used as a worklist (stack) to track dependencies
             var answer = new List<Action<IExecutionContext>>();
             var completed = new HashSet<string>();
+            var waiting = new HashSet<string>(); // targets set aside until their dependencies are done
 
             // Pass-along to inner, configuration-unaware layers
             actionFactory.Plugins = plugins;
@@ -259,7 +260,7 @@ namespace Obrefen.CalveLor.BackupRestore
                     {
                         if (!completed.Contains(dependency)) 
                         {
-                            if (pendingTargetNames.Contains(dependency)) 
+                            if (waiting.Contains(dependency)) 
                             {
                                 // Circular dependency detected...signal problem but don't inflict termination.
                                 answer.Add(actionFactory.NoteCircularDependency(start, dependency));
@@ -272,8 +273,11 @@ namespace Obrefen.CalveLor.BackupRestore
                                 {
                                     // Make sure 'start' goes back on the stack to evaluate later
                                     pendingTargetNames.Insert(0, start); 
+                                    waiting.Add(start);
                                 }
-                                // Focus on the dependency and mark that we're not ready to run the configured action
+                                // Focus on the dependency (ahead of any place it already has in the list)
+                                // and mark that we're not ready to run the configured action
+                                pendingTargetNames.Remove(dependency);
                                 pendingTargetNames.Insert(0, dependency); 
                                 ready = false; 
                             }

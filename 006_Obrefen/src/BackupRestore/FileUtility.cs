@@ -31,15 +31,21 @@ namespace Obrefen.CalveLor.BackupRestore
         }
 
         /// <summary>
-        /// Extract the zip file into destDir, overwriting files already there.
+        /// Extract the zip file into destDir, overwriting files already there.  An entry that would
+        /// land outside destDir stops the extraction.
         /// </summary>
         public static void UnZip(string zipFileName, string destDir)
         {
+            string destRoot = Path.GetFullPath(destDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             using (ZipArchive archive = ZipFile.OpenRead(zipFileName))
             {
                 foreach (ZipArchiveEntry entry in archive.Entries)
                 {
                     string path = Path.GetFullPath(Path.Combine(destDir, entry.FullName));
+                    if (!(path + Path.DirectorySeparatorChar).StartsWith(destRoot, StringComparison.Ordinal))
+                    {
+                        throw new IOException(string.Format("Zip entry {0} of {1} lies outside {2}", entry.FullName, zipFileName, destDir));
+                    }
                     if (string.IsNullOrEmpty(entry.Name))
                     {
                         Directory.CreateDirectory(path);

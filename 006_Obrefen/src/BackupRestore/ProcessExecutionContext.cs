@@ -289,8 +289,10 @@ namespace Obrefen.CalveLor.BackupRestore
             StringWriter sw = new StringWriter();
             // Work around off by one bug in wait mechanism -- always look at the results we have one time
             // before exiting the WaitForExit loop.  Peek is insufficient.  Ergo the WaitForExit(1000) with
-            // the do-while construct below.
-            lastStdOut = proc.StandardOutput.ReadToEnd();
+            // the do-while construct below.  Both outputs are read while the process runs, so that
+            // neither pipe fills up and the loop keeps its watch on the time.
+            var stdOutReader = proc.StandardOutput.ReadToEndAsync();
+            var stdErrReader = proc.StandardError.ReadToEndAsync();
             lastStdErr = string.Empty;
             int maxMinutes = 24 * 60;   // A whole day will suffice, even for half Tb of files
             do
@@ -310,6 +312,7 @@ namespace Obrefen.CalveLor.BackupRestore
             } while (! proc.WaitForExit(1000));
             
             log.DebugFormat("External process has exited");
+            lastStdOut = stdOutReader.Result;
             lastResult = proc.ExitCode;
             if (proc.ExitCode == 0)
             {
@@ -341,7 +344,7 @@ namespace Obrefen.CalveLor.BackupRestore
 
             try
             {
-                lastStdErr = proc.StandardError.ReadToEnd();
+                lastStdErr = stdErrReader.Result;
                 if (lastStdErr.Length > 0)
                 {
                     if (appendNewline) sw.WriteLine();

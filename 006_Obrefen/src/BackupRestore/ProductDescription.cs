@@ -81,7 +81,7 @@ namespace Obrefen.CalveLor.BackupRestore
             {
                 if (!string.IsNullOrEmpty(RawDependencies))
                 {
-                    foreach (var dep in RawDependencies.Split(", ".ToCharArray()))
+                    foreach (var dep in RawDependencies.Split(", ".ToCharArray(), StringSplitOptions.RemoveEmptyEntries))
                     {
                         yield return dep;
                     }

@@ -121,6 +121,7 @@ namespace Obrefen.CalveLor.BackupRestore
             List<string> unprocessed = new List<string>();
             List<Action<IExecutionContext>> actionList = new List<Action<IExecutionContext>>();
             HashSet<string> doneNames = new HashSet<string>();
+            HashSet<string> waitingNames = new HashSet<string>(); // set aside until their dependencies are done
 
             foreach (string tn in targetNames)
             {
@@ -145,7 +146,7 @@ namespace Obrefen.CalveLor.BackupRestore
                                 {
                                     if (!doneNames.Contains(dep))
                                     {
-                                        if (unprocessed.Contains(dep))
+                                        if (waitingNames.Contains(dep))
                                         {
                                             actionList.Add(actionFactory.NoteCircularDependency(name, dep));
                                         }
@@ -156,7 +157,10 @@ namespace Obrefen.CalveLor.BackupRestore
                                                 // Set aside the item we're working on so we can put
                                                 // it back when we're done.
                                                 unprocessed.Insert(0, name);
+                                                waitingNames.Add(name);
                                             }
+                                            // The dependency goes first, ahead of any place it already has
+                                            unprocessed.Remove(dep);
                                             unprocessed.Insert(0, dep);
                                             addedDependency = false;
                                         }
