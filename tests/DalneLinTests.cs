@@ -116,6 +116,16 @@ namespace BackupRestoreSuite.Tests
 
             Assert.Equal(zip, result);
             Assert.Equal("Save File must be a zip file", seen[1]);
+
+            string upper = Path.Combine(root, "OLDER.ZIP");
+            File.WriteAllText(upper, "");
+            Assert.Equal(upper, DialogDriver.OnGuiThread(() =>
+            {
+                using (new DialogDriver(DialogDriver.Choose(upper), DialogDriver.Press("Cancel")))
+                {
+                    return DalneLinDialogs.RequestRestoreFileLocation(installDir);
+                }
+            }));
             Assert.Equal("", DialogDriver.OnGuiThread(() =>
             {
                 using (new DialogDriver(DialogDriver.Press("Cancel")))
@@ -195,6 +205,10 @@ namespace BackupRestoreSuite.Tests
 
             Assert.Equal(0, ProcessUtil.LaunchCommand(cmd, LaunchArgs("demo", zip), options));
             Assert.True(File.Exists(zip));
+
+            // A run with much output ends on its own; a failing run gives its exit code
+            Assert.Equal(0, ProcessUtil.LaunchCommand(cmd, LaunchArgs("noisy", Path.Combine(root, "noisy.zip")), options));
+            Assert.Equal(3, ProcessUtil.LaunchCommand(cmd, LaunchArgs("nosuch", Path.Combine(root, "nosuch.zip")), options));
 
             options["maxWaitTime"] = "0";
             var e = Assert.Throws<ApplicationException>(() => ProcessUtil.LaunchCommand(cmd, LaunchArgs("slow", Path.Combine(root, "slow.zip")), options));

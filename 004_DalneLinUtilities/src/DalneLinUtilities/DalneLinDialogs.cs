@@ -56,7 +56,7 @@ namespace Obrefen.CalveLor.BackupRestoreUtil
                 if (saveFileDialog.ShowDialog() == DialogResult.OK)
                 {
                     resultFile = saveFileDialog.FileName;
-                    if (Path.GetExtension(resultFile).Equals(".zip")) return resultFile;
+                    if (Path.GetExtension(resultFile).ToLower().Equals(".zip")) return resultFile;
                     prompt = DalneLin.MSG_NeedExistingFile;
                 }
                 else

@@ -309,6 +309,13 @@ namespace Obrefen.CalveLor.BackupRestoreUtil
             }
 
             //
+            // Read stdout and stderr while the process runs, so that it never waits on a full pipe.
+            //
+
+            var stdoutReader = process.StandardOutput.ReadToEndAsync();
+            var stderrReader = process.StandardError.ReadToEndAsync();
+
+            //
             // Idea here: Launch BackupRestoreCmd and wait.  
             // With timeout waiting, check process to see if the process is still there, when it isn't, quit.
             // If it is there, kill it, throw an exception.
@@ -356,6 +363,7 @@ namespace Obrefen.CalveLor.BackupRestoreUtil
             else
             {
                 log.FatalFormat(DalneLin.WARN_CmdFailed, cmd);
+                returnCode = process.ExitCode;
             }
 
             //
@@ -368,7 +376,7 @@ namespace Obrefen.CalveLor.BackupRestoreUtil
                 bool wroteAString = false;
                 try
                 {
-                    output = process.StandardOutput.ReadToEnd();
+                    output = stdoutReader.Result;
                     if (output.Length > 0)
                     {
                         sw.Write("stdout from process {0}:\n<<<\n{1}\n>>>", cmd, output);
@@ -386,7 +394,7 @@ namespace Obrefen.CalveLor.BackupRestoreUtil
                 }
                 try
                 {
-                    string stderr = process.StandardError.ReadToEnd();
+                    string stderr = stderrReader.Result;
                     if (stderr.Length > 0)
                     {
                         if (wroteAString)
