@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Specialized;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -48,9 +49,12 @@ namespace BackupRestoreSuite.Tests
             Assert.Equal("alice", read.getAttribute("name"));
             Assert.True(read.hasPermission(ProcMgrPermission.BackupAndRestore));
 
-            var command = (GetRolesFromUsernamePassword)RoundTrip(new GetRolesFromUsernamePassword("bob", "pw".ToCharArray()));
+            var sent = new GetRolesFromUsernamePassword("bob", "pw".ToCharArray());
+            var command = (GetRolesFromUsernamePassword)RoundTrip(sent);
             Assert.Equal("bob", command.getUsername());
             Assert.Equal("pw", new string(command.getPassword()));
+            // Written again, a command read back gives the same strings, its version among them
+            Assert.Equal(XSerializationContext.writeObject(sent).Cast<string>(), XSerializationContext.writeObject(command).Cast<string>());
         }
 
         [Fact]
@@ -58,7 +62,8 @@ namespace BackupRestoreSuite.Tests
         {
             StringCollection written = XSerializationContext.writeAsException(new InvalidOperationException("boom"));
 
-            Assert.ThrowsAny<XSerializationException>(() => XSerializationContext.readObject(written));
+            var e = Assert.ThrowsAny<XSerializationException>(() => XSerializationContext.readObject(written));
+            Assert.Equal("RemoteException: boom", e.Message);
         }
 
         [Fact]
@@ -98,17 +103,11 @@ namespace BackupRestoreSuite.Tests
             finally
             {
                 channel.stopListener();
-                // One more connection lets a listener thread still in Accept see that it was stopped
-                try
-                {
-                    using (var client = new TcpClient())
-                    {
-                        client.Connect(IPAddress.Loopback, port);
-                    }
-                }
-                catch (SocketException)
-                {
-                }
+            }
+            // Stopped, the listener no longer takes connections on its port
+            using (var client = new TcpClient())
+            {
+                Assert.Throws<SocketException>(() => client.Connect(IPAddress.Loopback, port));
             }
         }
     }

@@ -15,7 +15,7 @@ namespace com.obrefen.comm
 
 			private readonly string stackTrace;
 
-			public RemoteException(Exception e) : base("RemoteException: "){
+			public RemoteException(Exception e) : base("RemoteException: " + e.Message){
                 stackTrace = e.StackTrace;
 			}
 

@@ -167,6 +167,11 @@ namespace com.obrefen.comm
 				try {
 				t.Interrupt();
 			} catch( Exception e ) {}
+			//  closing the socket ends a wait in Accept and frees the port
+			if( ss != null )
+				try {
+				ss.Close();
+			} catch( Exception e ) {}
 		}
 		
 		/// <summary>

@@ -19,10 +19,11 @@ namespace com.obrefen.comm
 			context.write( ver );
 		}
 
-		/// <summary>Constructs from a context, reading in the versions (ignored here)</summary>
+		/// <summary>Constructs from a context, reading in the versions (ignored here: the command keeps its own)</summary>
 		/// <param name="context"> the stream to read from</param>
 		protected XCommand( XSerializationContext context ) {
 			int version = (int)context.read();
+			ver = this.version();
 		}
 	}
 }
