@@ -117,17 +117,23 @@ namespace Obrefen.CalveLor.BackupRestoreUtil
             progressBar.Increment = 0;
 
             BackgroundWorker worker = new BackgroundWorker();
+            worker.WorkerReportsProgress = true;
             worker.DoWork += (eventSender, workEvent) =>
             {
                 log.Debug("Launching command on DoWorkEvent");
                 LaunchCommand(product, operation, saveFile, installDir, (stepNo, totalSteps, lastResult) =>
                 {
-                    progressBar.Maximum = totalSteps;
-                    progressBar.Value = stepNo;
+                    // The progress window is updated on its own thread, through ProgressChanged
+                    worker.ReportProgress(stepNo, totalSteps);
                     result = lastResult;
                 });
                 
                 workEvent.Result = true; 
+            };
+            worker.ProgressChanged += (eventSender, progressEvent) =>
+            {
+                progressBar.Maximum = (int)progressEvent.UserState;
+                progressBar.Value = progressEvent.ProgressPercentage;
             };
             worker.RunWorkerCompleted += (eventSender, workEvent) =>
             {
