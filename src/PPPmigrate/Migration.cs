@@ -82,14 +82,14 @@ namespace PPPmigrate
         }
 
 
-        public static Boolean getRegPath(String key, String subKey, ref String ret)
+        public static Boolean getRegPath(String key, String valueName, ref String ret)
         {
             Boolean retVal = false;
             RegistryKey rk = Registry.LocalMachine.OpenSubKey(key);
 
             if (rk != null)
             {
-                ret = rk.GetValue(subKey) as String;
+                ret = rk.GetValue(valueName) as String;
                 retVal = true;
             }
 
@@ -182,12 +182,11 @@ namespace PPPmigrate
 
         public static String getFFInstallDir()
         {
-            String registrySubKey = InstallationRegistryKeyValue;
             String directory = null;
 
             try
             {
-                if (!getRegPath(InstallationRegistryKey, registrySubKey, ref directory))
+                if (!getRegPath(InstallationRegistryKey, InstallationRegistryKeyValue, ref directory))
                 {
                     directory = null;
                     warn("getFFInstallDir() Could Not Get Path of CalveLor Installation From Registry");

@@ -134,7 +134,7 @@ namespace PPPmigrate
             // PROCESS EACH OF THE MIGRATE/BACKUP/RESTORE'S SEPARATETLY
             for (int index = 0; index < migrations.Count; index++)
             {
-                Migration migrateObject = migrations[index] as Migration;
+                Migration migrateObject = migrations[index];
                 switch (action)
                 {
                     case ACTION_TYPE.ACTION_TYPE_BACKUP:
