@@ -54,7 +54,7 @@ namespace com.obrefen.security.service
                 {
                     var command = (GetSecurityContextFromOSGroupNames)request;
                     who = command.getWho();
-                    foreach (string groupName in command.getgroupNames())
+                    foreach (string groupName in command.getGroupNames())
                     {
                         if (groupNameToRole.Contains(groupName))
                         {

@@ -168,10 +168,9 @@ namespace com.obrefen.jmf.permission {
 		public static JMFPermission getInstance(XSerializationContext context)
         {
 			string name = (string)context.read();
-			var o = (JMFPermission)instanceByName[name];
 			// Returning the shared instance preserves reference equality for
 			// deserialized permissions.
-			return o;
+			return (JMFPermission)instanceByName[name];
 		}
     }
 }

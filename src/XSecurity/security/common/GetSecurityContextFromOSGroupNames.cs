@@ -50,7 +50,7 @@ namespace com.obrefen.security.common
             return who;
         }
 
-        public string[] getgroupNames()
+        public string[] getGroupNames()
         {
             return groupNames;
         }

@@ -115,8 +115,7 @@ namespace com.obrefen.security.client
             }
             catch (XSerializationException e)
             {
-                var lex = new LoginException("", e.InnerException);
-                throw lex;
+                throw new LoginException("", e.InnerException);
             }
             return svc;
         }
@@ -143,8 +142,7 @@ namespace com.obrefen.security.client
             }
             catch (XSerializationException e)
             {
-                var lex = new LoginException("", e.InnerException);
-                throw lex;
+                throw new LoginException("", e.InnerException);
             }
         }
 
@@ -277,8 +275,7 @@ namespace com.obrefen.security.client
 
             private static Type lookupType(string dotNetTypeName)
             {
-                var t = Type.GetType(dotNetTypeName);
-                return t;
+                return Type.GetType(dotNetTypeName);
             }
         }
     }
