@@ -25,7 +25,7 @@ namespace com.obrefen.security.win
 
         public unsafe string getName()
         {
-            StringBuilder str = new StringBuilder((int)Unmanaged.UNLEN);
+            StringBuilder str = new StringBuilder(Unmanaged.UNLEN);
             ulong size = (ulong)str.Capacity;
             IntPtr ulenPtr = new IntPtr(&size);
             Unmanaged.getName(workspace, str, ulenPtr);
@@ -34,7 +34,7 @@ namespace com.obrefen.security.win
 
         public unsafe string getUserSID()
         {
-            StringBuilder str = new StringBuilder((int)Unmanaged.UNLEN);
+            StringBuilder str = new StringBuilder(Unmanaged.UNLEN);
             ulong size = (ulong)str.Capacity;
             IntPtr ulenPtr = new IntPtr(&size);
             Unmanaged.getUserSID(workspace, str, ulenPtr);
@@ -43,7 +43,7 @@ namespace com.obrefen.security.win
 
         public unsafe string getDomain()
         {
-            StringBuilder str = new StringBuilder((int)Unmanaged.UNLEN);
+            StringBuilder str = new StringBuilder(Unmanaged.UNLEN);
             ulong size = (ulong)str.Capacity;
             IntPtr ulenPtr = new IntPtr(&size);
             Unmanaged.getDomain(workspace, str, ulenPtr);
