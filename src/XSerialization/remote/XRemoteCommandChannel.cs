@@ -42,8 +42,7 @@ namespace com.obrefen.remote
 			ArrayList encodeObjects = new ArrayList();
 			System.Collections.Specialized.StringCollection sendStrings = XSerializationContext.writeObject(command, encodeObjects);
 			System.Collections.Specialized.StringCollection receiveStrings = commChannel.send(host, port, sendStrings, encodeObjects);
-			object returnObject = XSerializationContext.readObject(receiveStrings);
-			return returnObject;
+			return XSerializationContext.readObject(receiveStrings);
 		}
 	}
 }

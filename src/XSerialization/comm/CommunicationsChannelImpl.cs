@@ -53,12 +53,12 @@ namespace com.obrefen.comm
 		/// <summary>
 		///  The thread in which the receiving happens.
 		/// </summary>
-		private Thread t;
+		private Thread listenerThread;
 		
 		/// <summary>
 		///  The socket that is being listened on, if applicable.
 		/// </summary>
-		private Socket ss;
+		private Socket serverSocket;
 
 		
 		private static System.Text.UTF8Encoding enc = new System.Text.UTF8Encoding();
@@ -148,14 +148,14 @@ namespace com.obrefen.comm
 		/// </summary>
 		/// <param name="port"> The port to listen on.</param>
 		public void startListener( int port, CommunicationsChannelCallback callback ) {
-			ss = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp );
+			serverSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp );
 			IPEndPoint endpoint = new IPEndPoint( IPAddress.Loopback, port );
-			ss.Bind(endpoint);
-			ss.Listen(1); // accept connections from now on, not only once the thread runs
+			serverSocket.Bind(endpoint);
+			serverSocket.Listen(1); // accept connections from now on, not only once the thread runs
 			this.callback = callback;
-			t = new Thread(new ThreadStart(run));
-			t.Name = "CommChannel";
-			t.Start();
+			listenerThread = new Thread(new ThreadStart(run));
+			listenerThread.Name = "CommChannel";
+			listenerThread.Start();
 		}
 		
 		/// <summary>
@@ -163,14 +163,14 @@ namespace com.obrefen.comm
 		/// </summary>
 		public void stopListener() {
 			callback = null;
-			if( t != null )
+			if( listenerThread != null )
 				try {
-				t.Interrupt();
+				listenerThread.Interrupt();
 			} catch( Exception e ) {}
 			//  closing the socket ends a wait in Accept and frees the port
-			if( ss != null )
+			if( serverSocket != null )
 				try {
-				ss.Close();
+				serverSocket.Close();
 			} catch( Exception e ) {}
 		}
 		
@@ -183,8 +183,8 @@ namespace com.obrefen.comm
 			while( callback != null ) {
 				Socket request;
 				try {
-					ss.Listen(1);
-					request = ss.Accept();
+					serverSocket.Listen(1);
+					request = serverSocket.Accept();
 				} catch( Exception e ) {
 					break;
 				}
@@ -193,7 +193,7 @@ namespace com.obrefen.comm
 				processRequest( request );
 			}
 			try {
-				ss.Close();
+				serverSocket.Close();
 			} catch( Exception e ) {}
 		}
 		
@@ -253,14 +253,13 @@ namespace com.obrefen.comm
 						Array.Copy(bytes, 0, newBytes, 0, n );
 						bytes = newBytes;
 					}
-					bytes[n++] = (byte)one[0];
+					bytes[n++] = one[0];
 					if( socket.Receive(one) == 0 )
 						one[0] = (byte)0xff;
 				}
 
 				bytes = Base64.decode(bytes,0,n);
-				String output = new String( enc.GetChars(bytes) );
-				return output;
+				return new String( enc.GetChars(bytes) );
 				
 			} catch( Exception e ) {
 				Console.Out.WriteLine( "Exception in readLine: " + e );

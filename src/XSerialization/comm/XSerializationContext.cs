@@ -124,8 +124,7 @@ namespace com.obrefen.comm
 	         */
 			internal object read(XSerializationContext context)
 			{ // (within package)
-				Object result = deserialize(context);
-			    return result;
+				return deserialize(context);
 			}
 
 			public static Serializer get( Object o)
