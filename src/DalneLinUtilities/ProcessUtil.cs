@@ -247,8 +247,7 @@ namespace Obrefen.CalveLor.BackupRestoreUtil
                     sb.Append(String.Format("--{0}={1} ", key.Trim(), value.Trim()));
                 }
             }
-            string arguments = sb.ToString();
-            startInfo.Arguments = arguments;
+            startInfo.Arguments = sb.ToString();
             startInfo.WindowStyle = ProcessWindowStyle.Normal;
 
             startInfo.CreateNoWindow = System.Convert.ToBoolean(options["createNoWindow"]);
@@ -271,9 +270,9 @@ namespace Obrefen.CalveLor.BackupRestoreUtil
                 if (System.Convert.ToBoolean(options["Surpress LaunchCommand"]))
                 {
                     log.Warn("Surpressing LaunchCommand by configuration option.  Creating a saveFile for fun.");
-                    using (StreamWriter pif = new StreamWriter(args["saveFile"]))
+                    using (StreamWriter writer = new StreamWriter(args["saveFile"]))
                     {
-                        pif.WriteLine("No content.");
+                        writer.WriteLine("No content.");
                     }
                     return 0;
                 }
@@ -348,7 +347,6 @@ namespace Obrefen.CalveLor.BackupRestoreUtil
                 }
                 else
                 {
-                    var t = DateTime.Now - process.StartTime;
                     Thread.Sleep(500);
 
                     if (AbortCheck() || (stopWatch.Elapsed.TotalMinutes > waitMinutes))

@@ -39,7 +39,7 @@ namespace Obrefen.CalveLor.BackupRestoreUtil
 
         /// <summary>
         /// Default constructor should allow the DefaultSettings to be used and will
-        /// help determine the valid keys1
+        /// help determine the valid keys
         /// </summary>
         public CommandLineParser() { }
 
@@ -70,15 +70,14 @@ namespace Obrefen.CalveLor.BackupRestoreUtil
             {
                 return results;
             }
-            const RegexOptions cmopts = RegexOptions.Compiled;
-            Regex cmlRegex = new Regex(@"^--(\w+)=(.*)$", cmopts);
-            Regex cmfRegex = new Regex(@"^--(\w+)$", cmopts);
+            Regex argPattern = new Regex(@"^--(\w+)=(.*)$", RegexOptions.Compiled);
+            Regex flagPattern = new Regex(@"^--(\w+)$", RegexOptions.Compiled);
 
             Match m;
             StringWriter messages = new StringWriter();
             foreach (string s in args)
             {
-                m = cmlRegex.Match(s);
+                m = argPattern.Match(s);
                 if (m.Success)
                 {
                     string key = m.Groups[1].Value;
@@ -94,7 +93,7 @@ namespace Obrefen.CalveLor.BackupRestoreUtil
                 }
                 else
                 {
-                    m = cmfRegex.Match(s);
+                    m = flagPattern.Match(s);
                     if (m.Success)
                     {
                         string key = m.Groups[1].Value;

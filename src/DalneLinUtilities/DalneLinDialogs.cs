@@ -40,22 +40,22 @@ namespace Obrefen.CalveLor.BackupRestoreUtil
 
         public static String RequestRestoreFileLocation(String installDir)
         {
-            OpenFileDialog saveFileDialog = new OpenFileDialog();
-            saveFileDialog.Title = DalneLin.IDS_SelectSavedBackupFile;
-            saveFileDialog.ShowHelp = false;
-            saveFileDialog.SupportMultiDottedExtensions = true;
-            saveFileDialog.AddExtension = true;
-            saveFileDialog.DefaultExt = ".zip";
-            saveFileDialog.Filter = DalneLin.IDS_ZipFiles;
-            saveFileDialog.InitialDirectory = installDir;
-            saveFileDialog.CheckPathExists = true;
-            saveFileDialog.CheckFileExists = true;
+            OpenFileDialog openFileDialog = new OpenFileDialog();
+            openFileDialog.Title = DalneLin.IDS_SelectSavedBackupFile;
+            openFileDialog.ShowHelp = false;
+            openFileDialog.SupportMultiDottedExtensions = true;
+            openFileDialog.AddExtension = true;
+            openFileDialog.DefaultExt = ".zip";
+            openFileDialog.Filter = DalneLin.IDS_ZipFiles;
+            openFileDialog.InitialDirectory = installDir;
+            openFileDialog.CheckPathExists = true;
+            openFileDialog.CheckFileExists = true;
             string resultFile, prompt;
             do
             {
-                if (saveFileDialog.ShowDialog() == DialogResult.OK)
+                if (openFileDialog.ShowDialog() == DialogResult.OK)
                 {
-                    resultFile = saveFileDialog.FileName;
+                    resultFile = openFileDialog.FileName;
                     if (Path.GetExtension(resultFile).ToLower().Equals(".zip")) return resultFile;
                     prompt = DalneLin.MSG_NeedExistingFile;
                 }
