@@ -264,8 +264,7 @@ namespace Obrefen.CalveLor.BackupRestore
 
             // =========
             // With the proper configuration file loaded, we ask it to describe the recipe for the requested operations
-            BackupRestoreConfiguration cfg = null;
-            cfg = ReadConfiguration(actualSettings.ConfigFile);
+            BackupRestoreConfiguration cfg = ReadConfiguration(actualSettings.ConfigFile);
 
             // Write final settings to standard out if asked
             if (verbose && stdOut != null)

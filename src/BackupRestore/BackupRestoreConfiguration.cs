@@ -229,9 +229,9 @@ namespace Obrefen.CalveLor.BackupRestore
                 if (String.IsNullOrEmpty(initialTargetName))
                     continue; // avoid silly answers for match the empty string
 
-                var capClose = initialTargetName.ToLower();
-                Logging.VerboseFormat(log, "Adding {0} to pending", capClose);
-                pendingTargetNames.Add(capClose);
+                var lowerTargetName = initialTargetName.ToLower();
+                Logging.VerboseFormat(log, "Adding {0} to pending", lowerTargetName);
+                pendingTargetNames.Add(lowerTargetName);
 
                 // Loop while we have work to do managing dependencies
                 while (pendingTargetNames.Count > 0) 
@@ -288,7 +288,7 @@ namespace Obrefen.CalveLor.BackupRestore
                     // ready, we've already inserted the appropriate target on the LIFO stack.)
                     if (ready) 
                     {
-                        var moreActions = target.GenerateActionList(capClose, actionFactory, use);
+                        var moreActions = target.GenerateActionList(lowerTargetName, actionFactory, use);
                         foreach (Action<IExecutionContext> action in moreActions) 
                         {
                             answer.Add(action);

@@ -16,8 +16,7 @@ namespace Obrefen.CalveLor.BackupRestore
         public BaseActionFactory(Dictionary<string, string> settings)
         {
             pluginActions = new Dictionary<string, Action<IExecutionContext>>();
-            var confSettings = new ConfigSettings(settings);
-            InitFactorySettings(confSettings);
+            InitFactorySettings(new ConfigSettings(settings));
         }
 
         public BaseActionFactory(ConfigSettings settings)
@@ -44,7 +43,7 @@ namespace Obrefen.CalveLor.BackupRestore
             }
             if (!settings.ContainsKey("saveFile"))
             {
-                PackageName = GetPackagename();
+                PackageName = GetPackageName();
             }
         }
         internal Action<IExecutionContext> GetActionForPlugin(string name)
@@ -181,7 +180,7 @@ namespace Obrefen.CalveLor.BackupRestore
 
         #region Name determination
 
-        protected virtual string GetPackagename()
+        protected virtual string GetPackageName()
         {
             string packageName = string.Empty;
             for (int count = 1; count < 100; count++)
@@ -203,7 +202,7 @@ namespace Obrefen.CalveLor.BackupRestore
             {
                 if (!Settings.ContainsKey("saveFile") || string.IsNullOrEmpty(Settings["saveFile"]))
                 {
-                    Settings["saveFile"] = GetPackagename();
+                    Settings["saveFile"] = GetPackageName();
                 }
                 return Settings["saveFile"];
             }
@@ -237,7 +236,7 @@ namespace Obrefen.CalveLor.BackupRestore
         /// <returns></returns>
         public virtual Action<IExecutionContext> CreateGuardAction(string moduleName, List<Action<IExecutionContext>> guardedActions, string guardAttr, string guardValue)
         {
-            var action = new Action<IExecutionContext>((ec) =>
+            return new Action<IExecutionContext>((ec) =>
             {
                 try
                 {
@@ -254,8 +253,6 @@ namespace Obrefen.CalveLor.BackupRestore
                     guardedAction(ec);
                 }
             });
-
-            return action;
         }
 
         /// <summary>
@@ -270,7 +267,7 @@ namespace Obrefen.CalveLor.BackupRestore
             Settings["module"] = moduleName;
             Settings["dataDir"] = Path.Combine(Settings.TempDir, moduleName);
             cmd = InterpolateStrings(cmd, Settings);
-            var a = new List<Action<IExecutionContext>>();
+            var actions = new List<Action<IExecutionContext>>();
 
             var moduleDataAssemblyArea = Path.Combine(AssemblyArea, moduleName);
             // Create a directory where data will be copied/zipped from
@@ -278,7 +275,7 @@ namespace Obrefen.CalveLor.BackupRestore
             if (!moduleName.StartsWith("$"))
             {
                 CreationCount += 1;
-                a.Add((ec) =>
+                actions.Add((ec) =>
                 {
                     ec.MakeInventoryEntry("Module", "{0}", moduleName);
                     ec.DoCommand("mkdir", moduleDataAssemblyArea);
@@ -293,15 +290,14 @@ namespace Obrefen.CalveLor.BackupRestore
                 if (Plugins.ContainsKey(singleCmd))
                 {
                     var plugin = GetActionForPlugin(singleCmd);
-                    a.Add(CreatePluginActionInternal(moduleName, moduleDataAssemblyArea, plugin));
+                    actions.Add(CreatePluginActionInternal(moduleName, moduleDataAssemblyArea, plugin));
                 }
                 else
                 {
-                    var action = CreateActionIntenal(moduleName, singleCmd.Trim(), isInternal);
-                    a.Add(action);
+                    actions.Add(CreateActionInternal(moduleName, singleCmd.Trim(), isInternal));
                 }
             }
-            return a;
+            return actions;
         }
         /// <summary>
         /// Common signature to create a plugin action
@@ -326,7 +322,7 @@ namespace Obrefen.CalveLor.BackupRestore
         /// <param name="moduleName">in FastBackup this corresponds to a directory in the data directory</param>
         /// <param name="cmd">a command which typically includes the module name as an argment</param>
         /// <returns></returns>
-        protected virtual Action<IExecutionContext> CreateActionIntenal(string moduleName, string cmd, bool isInternal)
+        protected virtual Action<IExecutionContext> CreateActionInternal(string moduleName, string cmd, bool isInternal)
         {
             bool resolvedHead = false;
             // Break the command string into head and tail.

@@ -11,7 +11,7 @@ namespace Obrefen.CalveLor.BackupRestore
         public string Name { get; set; }
         [XmlArray("modules")]
         [XmlArrayItem("module")]
-        public ModuleDescription[] ModuleDescr
+        public ModuleDescription[] ModuleDescriptions
         {
             get
             {

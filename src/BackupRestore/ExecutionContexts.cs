@@ -36,9 +36,9 @@ namespace Obrefen.CalveLor.BackupRestore
     /// </summary>
     class BaseExecutionContext : IExecutionContext
     {
-        private static FuncDescriptor GetFD(int ac, Action<string, string> act)
+        private static FuncDescriptor GetFD(int argCount, Action<string, string> action)
         {
-            return new FuncDescriptor() { ArgCount = ac, Action = act };
+            return new FuncDescriptor() { ArgCount = argCount, Action = action };
         }
         private readonly ILog log = Logging.GetLogger(typeof(BaseExecutionContext));
         private FrameworkResources res = new FrameworkResources();
@@ -306,13 +306,13 @@ namespace Obrefen.CalveLor.BackupRestore
                     var line = inventory.ReadLine();
                     if (line.Contains(":") && line.Length <= 1000)
                     {
-                        int sometimesColon = line.IndexOf(":");
-                        var key = line.Substring(0, sometimesColon).Trim();
+                        int colonIndex = line.IndexOf(":");
+                        var key = line.Substring(0, colonIndex).Trim();
                         if( key.StartsWith("INFO") || key.StartsWith("ECHO") )
                         {
                             continue;
                         }
-                        var val = line.Substring(sometimesColon + 1).Trim();
+                        var val = line.Substring(colonIndex + 1).Trim();
                         // Note: val.IndexOf(':') // time=h:m:s or date=13:11 does NOT indicate mal-formed system inventory
                         invSettings[key] = val;
                     }

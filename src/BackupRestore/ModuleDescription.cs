@@ -15,16 +15,16 @@ namespace Obrefen.CalveLor.BackupRestore
         /// <summary>
         /// Initializer assigns value all at once.
         /// </summary>
-        /// <param name="at"></param>
+        /// <param name="actionType"></param>
         /// <param name="version"></param>
         /// <param name="cmd"></param>
-        /// <param name="plats"></param>
-        public ModuleDescription(string at, string version, string cmd, string plats)
+        /// <param name="platforms"></param>
+        public ModuleDescription(string actionType, string version, string cmd, string platforms)
         {
-            ActionType = at;
+            ActionType = actionType;
             Version = version;
             Cmd = cmd;
-            Platforms = plats;
+            Platforms = platforms;
         }
 
         /// <summary>

@@ -179,10 +179,10 @@ namespace Obrefen.CalveLor.BackupRestore
             log.DebugFormat("Number of path elements = {0}", pathElements.Length);
             int returned = 0;
             string retval = string.Empty;
-            var sa = new List<string> { "", ".exe", ".bat", ".cmd"};
+            var extensions = new List<string> { "", ".exe", ".bat", ".cmd"};
             foreach (var p in pathElements)
             {
-                foreach (var s in sa)
+                foreach (var s in extensions)
                 {
                     string fName = string.Empty;
                     try
@@ -236,14 +236,12 @@ namespace Obrefen.CalveLor.BackupRestore
             if (string.IsNullOrEmpty(sPath))
             {
                 startInfo.FileName = "cmd";
-                string argString = string.Format("/C {0} {1}", cmd, string.Join(" ", args));
-                startInfo.Arguments = argString;
+                startInfo.Arguments = string.Format("/C {0} {1}", cmd, string.Join(" ", args));
             }
             else
             {
                 startInfo.FileName = cmd;
-                string argString = string.Join(" ", args);
-                startInfo.Arguments = argString;
+                startInfo.Arguments = string.Join(" ", args);
             }
             startInfo.WindowStyle = ProcessWindowStyle.Hidden;
             startInfo.WorkingDirectory = Path.GetDirectoryName(cmd);
@@ -258,7 +256,7 @@ namespace Obrefen.CalveLor.BackupRestore
 
             // Suppress dialog boxes we don't know about with error codes
             int SEM_FAILCRITICALERRORS = 3;
-            int SuppressedErrors = SetErrorMode(SEM_FAILCRITICALERRORS);
+            int oldSetting = SetErrorMode(SEM_FAILCRITICALERRORS);
             log.Debug("SetErrorMode(3)");
             
             Process proc = new Process();
@@ -276,12 +274,12 @@ namespace Obrefen.CalveLor.BackupRestore
                     e1.StackTrace, Environment.NewLine);
                 log.FatalFormat(res.ErrorMsg_UnknownCommand, cmd, e1.Message);
                 Failed = CompletionStatus.CompletedWithWarnings;
-                SetErrorMode(SuppressedErrors);
+                SetErrorMode(oldSetting);
                 return;
             }
             finally
             {
-                SetErrorMode(SuppressedErrors);
+                SetErrorMode(oldSetting);
             }
 
             Stopwatch watch = new Stopwatch();

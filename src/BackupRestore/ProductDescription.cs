@@ -43,7 +43,7 @@ namespace Obrefen.CalveLor.BackupRestore
         {
             using (StreamWriter sw = new StreamWriter(path))
             {
-                XmlSerializer xs = new XmlSerializer(typeof(ProductDescription)); ;
+                XmlSerializer xs = new XmlSerializer(typeof(ProductDescription));
                 xs.Serialize(sw, this);
             }
         }

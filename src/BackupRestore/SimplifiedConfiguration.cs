@@ -169,8 +169,7 @@ namespace Obrefen.CalveLor.BackupRestore
                                 if (addedDependency)
                                 {
 
-                                    IEnumerable<Action<IExecutionContext>> l = t.GenerateActionList(tn, actionFactory, use);
-                                    foreach (Action<IExecutionContext> a in l)
+                                    foreach (Action<IExecutionContext> a in t.GenerateActionList(tn, actionFactory, use))
                                     {
                                         actionList.Add(a);
                                     }

@@ -90,7 +90,6 @@ namespace Obrefen.CalveLor.BackupRestore
         {
             List<Action<IExecutionContext>> containingList = new List<Action<IExecutionContext>>();
             use = use.ToLower();
-            Action<IExecutionContext> containingAction;
 
             foreach (ModuleDescriptor module in modules)
             {
@@ -114,8 +113,7 @@ namespace Obrefen.CalveLor.BackupRestore
                         else
                         {
                             logger.DebugFormat("Creating guard for {0} against version ~= {1}", Name, module.Version);
-                            containingAction = actionFactory.CreateGuardAction(Name, commandsList, "Version", module.Version);
-                            containingList.Add(containingAction);
+                            containingList.Add(actionFactory.CreateGuardAction(Name, commandsList, "Version", module.Version));
                         }
                     }
                 }
