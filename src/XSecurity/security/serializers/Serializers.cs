@@ -13,7 +13,7 @@ namespace com.obrefen.security.serializers
 		static Serializers()
 		{
 			XSerializationContext.addSerializer(new NameCallbackSerializer());
-			XSerializationContext.addSerializer(new TextInputSerializer());
+			XSerializationContext.addSerializer(new TextInputCallbackSerializer());
 			XSerializationContext.addSerializer(new PasswordCallbackSerializer());
 			XSerializationContext.addSerializer(new PermissionsSerializer());
 			XSerializationContext.addSerializer(mta.permission.MTAPermission.getSerializer());
@@ -125,12 +125,12 @@ namespace com.obrefen.security.serializers
 		/// <summary>
 		/// serializer for TextInputCallback
 		/// </summary>
-		private class TextInputSerializer : XSerializationContext.Serializer
+		private class TextInputCallbackSerializer : XSerializationContext.Serializer
 		{
 			/// <summary>
 			/// constructor for TextInputCallbackSerializer class
 			/// </summary>
-			public TextInputSerializer()
+			public TextInputCallbackSerializer()
 				: base (typeof(TextInputCallback))
 			{}
 
