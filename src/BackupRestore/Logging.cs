@@ -44,8 +44,8 @@ namespace Obrefen.CalveLor.BackupRestore
                 log.FatalFormat("    name = {0}", a.Name);
                 if (a is FileAppender)
                 {
-                    var en = a as FileAppender;
-                    log.FatalFormat("    fa.File = {0}", en.File);
+                    var fileAppender = a as FileAppender;
+                    log.FatalFormat("    fa.File = {0}", fileAppender.File);
                 }
                 else
                 {
@@ -130,8 +130,8 @@ namespace Obrefen.CalveLor.BackupRestore
             {
                 if (a is FileAppender)
                 {
-                    var en = a as FileAppender;
-                    logDir = Path.GetDirectoryName(en.File);
+                    var fileAppender = a as FileAppender;
+                    logDir = Path.GetDirectoryName(fileAppender.File);
                     break;
                 }
             }

@@ -37,8 +37,7 @@ namespace Obrefen.CalveLor.BackupRestore
         public Action<IExecutionContext> GetAction(string name)
         {
             logger.EnterMethod("GetAction", name);
-            IBackupRestorePlugin irp = GetInstance();
-            return irp.GetAction(name);
+            return GetInstance().GetAction(name);
         }
 
         /// <summary>
@@ -56,8 +55,7 @@ namespace Obrefen.CalveLor.BackupRestore
                     logger.FatalFormat("Unable to find type for {0}", ClassName);
                     throw new NullReferenceException(string.Format("Unable to find type for {0}", ClassName));
                 }
-                object obj = Activator.CreateInstance(t);
-                instance = obj as IBackupRestorePlugin;
+                instance = Activator.CreateInstance(t) as IBackupRestorePlugin;
             }
             return instance;
         }
