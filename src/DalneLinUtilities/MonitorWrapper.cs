@@ -21,7 +21,7 @@ namespace Obrefen.CalveLor.BackupRestoreUtil
 
         public bool HasCompleted { get; set; }
 
-        readonly TimeSpan maxWaitTime = new TimeSpan(0, 0, 0, 0, -1); // Forever
+        readonly TimeSpan maxWaitTime = Timeout.InfiniteTimeSpan; // Forever
 
         /// <summary>
         /// Used to protect the monitor itself 
