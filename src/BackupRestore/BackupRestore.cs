@@ -632,7 +632,7 @@ namespace Obrefen.CalveLor.BackupRestore
                     if (maximumWaitTime == TimeSpan.MaxValue)
                     {
                         log.WarnFormat("Given maximumWaitTime = {0} msec.  Changing it to -1 msec.", maximumWaitTime.TotalMilliseconds);
-                        maximumWaitTime = new TimeSpan(0, 0, 0, 0, -1);
+                        maximumWaitTime = Timeout.InfiniteTimeSpan;
                     }
                     Monitor.Wait(brLock, maximumWaitTime);
                 }
