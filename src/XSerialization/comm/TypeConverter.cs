@@ -72,7 +72,7 @@ namespace com.obrefen.comm
 			 * in the same static initializer.  The compiler complains about
 			 * invalid forward reference. So... the primitives are mapped
 			 * below.  These objects are statically created to read
-			 * the SAME in both Java and D.Net.  I.E. the data is not converted
+			 * the SAME in both Java and .Net.  I.E. the data is not converted
 			 * in both directions.
 			 */
 			addPrimitive(typeof(int), "I");
