@@ -1,10 +1,11 @@
 /*
- * Stand-in for the two kernel32.dll entry points the suite calls, for Mono off Windows
+ * Stand-in for the kernel32.dll entry points the suite calls, for Mono off Windows
  * (mapped by the dllmap lines of BackupRestore.exe.config, PPPmigrate.exe.config and
  * DalneLinUtilities.dll.config).  Built as libkernel32.so by build.sh.
  *   SetErrorMode  - keeps the process's error mode and returns the previous one.
  *   CreateProcess - starts lpApplicationName with the arguments of lpCommandLine (whose first
  *                   token names the program itself) and fills in the process id.
+ *   CloseHandle   - the handles CreateProcess hands out are null here: nothing to release.
  */
 #include <errno.h>
 #include <fcntl.h>
@@ -103,5 +104,11 @@ int CreateProcess(const char *lpApplicationName, const char *lpCommandLine,
         memset(lpProcessInformation, 0, sizeof *lpProcessInformation);
         lpProcessInformation->dwProcessId = (uint32_t)pid;
     }
+    return 1;
+}
+
+int CloseHandle(void *hObject)
+{
+    (void)hObject;
     return 1;
 }

@@ -136,7 +136,7 @@ namespace BackupRestoreSuite.Tests
             var r = Run("--action=migrate", "--dataDir=" + dataDir, "--verbose");
 
             Assert.Equal(0, r.ExitCode);
-            Assert.Equal(9, r.Output.Split('\n').Count(l => l.Contains("Migrate Not Impl")));
+            Assert.Equal(8, r.Output.Split('\n').Count(l => l.Contains("Migrate Not Impl")));
             Assert.Contains("Network Agent Not Migrated", r.Output);
         }
 

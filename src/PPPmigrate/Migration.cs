@@ -90,7 +90,8 @@ namespace PPPmigrate
             if (rk != null)
             {
                 ret = rk.GetValue(valueName) as String;
-                retVal = true;
+                retVal = (ret != null);
+                rk.Close();
             }
 
             return retVal;
@@ -220,6 +221,11 @@ namespace PPPmigrate
                         STARTUPINFO startupInfo = new STARTUPINFO();
                         PROCESS_INFORMATION processInfo = new PROCESS_INFORMATION();
                         retVal = CreateProcess(cpaExe, "\"" + cpaExe + "\" /s", IntPtr.Zero, IntPtr.Zero, false, 0, IntPtr.Zero, null, ref startupInfo, out processInfo);
+                        if (retVal)
+                        {
+                            CloseHandle(processInfo.hProcess);
+                            CloseHandle(processInfo.hThread);
+                        }
                     }
                     catch
                     {
@@ -239,6 +245,9 @@ namespace PPPmigrate
         static extern bool CreateProcess(string lpApplicationName, string lpCommandLine, IntPtr lpProcessAttributes,
            IntPtr lpThreadAttributes, bool bInheritHandles, uint dwCreationFlags, IntPtr lpEnvironment,
            string lpCurrentDirectory, ref STARTUPINFO lpStartupInfo, out PROCESS_INFORMATION lpProcessInformation);
+
+        [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+        static extern bool CloseHandle(IntPtr hObject);
 
     }
 
@@ -386,8 +395,11 @@ namespace PPPmigrate
             Boolean retVal = false;
 
             String backupFile = Migration.getFFInstallDir();
-            backupFile = Path.Combine(backupFile, "FFPMPro.exe.config");
-            retVal = Migration.copyFile(backupFile, directoryPath);
+            if (backupFile != null)
+            {
+                backupFile = Path.Combine(backupFile, "FFPMPro.exe.config");
+                retVal = Migration.copyFile(backupFile, directoryPath);
+            }
 
             return retVal;
         }
@@ -428,8 +440,11 @@ namespace PPPmigrate
             Boolean retVal = false;
 
             String backupFile = Migration.getFFAppDir();
-            backupFile = Path.Combine(backupFile, "xmedpr35.xmp");
-            retVal = Migration.copyFile(backupFile, directoryPath);
+            if (backupFile != null)
+            {
+                backupFile = Path.Combine(backupFile, "xmedpr35.xmp");
+                retVal = Migration.copyFile(backupFile, directoryPath);
+            }
 
             return retVal;
         }
@@ -470,8 +485,11 @@ namespace PPPmigrate
             Boolean retVal = false;
 
             String backupFile = Migration.getFFAppDir();
-            backupFile = Path.Combine(backupFile, "xmedpr35EZ.xmp");
-            retVal = Migration.copyFile(backupFile, directoryPath);
+            if (backupFile != null)
+            {
+                backupFile = Path.Combine(backupFile, "xmedpr35EZ.xmp");
+                retVal = Migration.copyFile(backupFile, directoryPath);
+            }
 
             return retVal;
         }
@@ -512,8 +530,11 @@ namespace PPPmigrate
             Boolean retVal = false;
 
             String backupFile = Migration.getFFInstallDir();
-            backupFile = Path.Combine(backupFile, "Ticket.config");
-            retVal = Migration.copyFile(backupFile, directoryPath);
+            if (backupFile != null)
+            {
+                backupFile = Path.Combine(backupFile, "Ticket.config");
+                retVal = Migration.copyFile(backupFile, directoryPath);
+            }
 
             return retVal;
         }

@@ -122,13 +122,22 @@ namespace PPPmigrate
 
             if ((moduleName == null) || (moduleName.Equals("")) || (moduleName.Equals("ep")))
             {
-                migrations.Add(new PPPmigrate.StockListMigrate(directoryPath));
+                // ppp backs up the same Stock List: once is enough when both are selected
+                if (!migrations.Exists(m => m is PPPmigrate.StockListMigrate))
+                {
+                    migrations.Add(new PPPmigrate.StockListMigrate(directoryPath));
+                }
                 migrations.Add(new PPPmigrate.EZStockListMigrate(directoryPath));
             }
 
             if ((moduleName == null) || (moduleName.Equals("")) || (moduleName.Equals("netagent")))
             {
                 migrations.Add(new PPPmigrate.NetAgentMigrate(directoryPath));
+            }
+
+            if (migrations.Count == 0)
+            {
+                Migration.error("Unknown Module Name Specified: " + moduleName);
             }
 
             // PROCESS EACH OF THE MIGRATE/BACKUP/RESTORE'S SEPARATETLY
