@@ -126,7 +126,7 @@ namespace Obrefen.CalveLor.BackupRestoreUtil
                 {
                     // Check to see if this is a viable save file location.
                     string ext = Path.GetExtension(saveFile.ToLower());
-                    string directory = Path.GetPathRoot(saveFile);
+                    string directory = Path.GetDirectoryName(Path.GetFullPath(saveFile));
                     while (!ext.Equals(".zip") || !Directory.Exists(directory))
                     {
                         log.DebugFormat("Current directory = {0}", System.Environment.CurrentDirectory);
@@ -139,7 +139,7 @@ namespace Obrefen.CalveLor.BackupRestoreUtil
                             return saveFile;
                         }
                         ext = Path.GetExtension(saveFile.ToLower());
-                        directory = Path.GetPathRoot(saveFile);
+                        directory = Path.GetDirectoryName(Path.GetFullPath(saveFile));
                         log.DebugFormat("ext = {0}, dir = {1}", ext, directory);
                     }
                     log.InfoFormat("User has selected the save file {0}", saveFile);

@@ -11,7 +11,7 @@ namespace Obrefen.CalveLor.BackupRestoreUtil
 {
     public class DalneLinOptionsUtils
     {
-        static ILog log = Logging.GetLogger(typeof(DalneLinDialogs));
+        static ILog log = Logging.GetLogger(typeof(DalneLinOptionsUtils));
 
         public static Dictionary<String,String> GetToolOptions(String sectionName)
         {

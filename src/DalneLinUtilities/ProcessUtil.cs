@@ -294,132 +294,134 @@ namespace Obrefen.CalveLor.BackupRestoreUtil
             // Launch the process using the startup info.
             //
 
-            Process process = new Process();
-            process.StartInfo = startInfo;
-            try
+            using (Process process = new Process())
             {
-                log.InfoFormat("External process started");
-                process.Start();
-                log.InfoFormat("  External process hand-off completed");
-            }
-            catch (Win32Exception winEx)
-            {
-                log.DebugFormat("Unable to start or find command {0}\n----------\n{1}\n----------", winEx.Message, winEx.StackTrace);
-                log.FatalFormat(DalneLin.WARN_CmdNotFound, cmd, winEx.Message);
-                throw;
-            }
-            finally
-            {
-                SetErrorMode(oldSetting);
-            }
-
-            //
-            // Read stdout and stderr while the process runs, so that it never waits on a full pipe.
-            //
-
-            var stdoutReader = process.StandardOutput.ReadToEndAsync();
-            var stderrReader = process.StandardError.ReadToEndAsync();
-
-            //
-            // Idea here: Launch BackupRestoreCmd and wait.  
-            // With timeout waiting, check process to see if the process is still there, when it isn't, quit.
-            // If it is there, kill it, throw an exception.
-            //
-
-            Stopwatch stopWatch = new Stopwatch();
-            stopWatch.Start();
-            int waitMinutes = 24 * 60; // 24 hours in minutes
-            try
-            {
-                waitMinutes = System.Convert.ToInt32(options["maxWaitTime"]);
-                log.DebugFormat("maxWaitMinutes = {0}", waitMinutes);
-            }
-            catch (Exception waitX)
-            {
-                log.ErrorFormat("Unable to use {0} for maxWaitMinutes because {1}", options["maxWaitTime"], waitX.Message);
-            }
-
-            do
-            {
-                if (process.HasExited)
-                {
-                    break;
-                }
-                else
-                {
-                    Thread.Sleep(500);
-
-                    if (AbortCheck() || (stopWatch.Elapsed.TotalMinutes > waitMinutes))
-                    {
-                        process.Kill();
-                        log.FatalFormat(DalneLin.WARN_CmdFailed, cmd);
-                        throw new ApplicationException(String.Format(DalneLin.WARN_CmdFailed, cmd));
-                    }
-                }
-            } while (!process.WaitForExit(1000));
-
-            log.DebugFormat("External process has exited");
-
-            if (process.ExitCode == 0)
-            {
-                log.DebugFormat("Completed {0} successfully", cmd);
-            }
-            else
-            {
-                log.FatalFormat(DalneLin.WARN_CmdFailed, cmd);
-                returnCode = process.ExitCode;
-            }
-
-            //
-            // Inspect the stdout, stderr to allow logging to record those values when DEBUG is enabled.
-
-            using (StringWriter sw = new StringWriter())
-            {
-                string output = "";
-
-                bool wroteAString = false;
+                process.StartInfo = startInfo;
                 try
                 {
-                    output = stdoutReader.Result;
-                    if (output.Length > 0)
+                    log.InfoFormat("External process started");
+                    process.Start();
+                    log.InfoFormat("  External process hand-off completed");
+                }
+                catch (Win32Exception winEx)
+                {
+                    log.DebugFormat("Unable to start or find command {0}\n----------\n{1}\n----------", winEx.Message, winEx.StackTrace);
+                    log.FatalFormat(DalneLin.WARN_CmdNotFound, cmd, winEx.Message);
+                    throw;
+                }
+                finally
+                {
+                    SetErrorMode(oldSetting);
+                }
+
+                //
+                // Read stdout and stderr while the process runs, so that it never waits on a full pipe.
+                //
+
+                var stdoutReader = process.StandardOutput.ReadToEndAsync();
+                var stderrReader = process.StandardError.ReadToEndAsync();
+
+                //
+                // Idea here: Launch BackupRestoreCmd and wait.  
+                // With timeout waiting, check process to see if the process is still there, when it isn't, quit.
+                // If it is there, kill it, throw an exception.
+                //
+
+                Stopwatch stopWatch = new Stopwatch();
+                stopWatch.Start();
+                int waitMinutes = 24 * 60; // 24 hours in minutes
+                try
+                {
+                    waitMinutes = System.Convert.ToInt32(options["maxWaitTime"]);
+                    log.DebugFormat("maxWaitMinutes = {0}", waitMinutes);
+                }
+                catch (Exception waitX)
+                {
+                    log.ErrorFormat("Unable to use {0} for maxWaitMinutes because {1}", options.ContainsKey("maxWaitTime") ? options["maxWaitTime"] : null, waitX.Message);
+                }
+
+                do
+                {
+                    if (process.HasExited)
                     {
-                        sw.Write("stdout from process {0}:\n<<<\n{1}\n>>>", cmd, output);
-                        wroteAString = true;
+                        break;
                     }
                     else
                     {
-                        sw.Write("No output found on stdout");
-                    }
-                }
-                catch (Exception outX)
-                {
-                    sw.WriteLine("... Incomplete due to error while scanning ...\n>>>");
-                    log.ErrorFormat("Exception while scanning stdout: {0}", outX.Message);
-                }
-                try
-                {
-                    string stderr = stderrReader.Result;
-                    if (stderr.Length > 0)
-                    {
-                        if (wroteAString)
+                        Thread.Sleep(500);
+
+                        if (AbortCheck() || (stopWatch.Elapsed.TotalMinutes > waitMinutes))
                         {
-                            sw.WriteLine();
+                            process.Kill();
+                            log.FatalFormat(DalneLin.WARN_CmdFailed, cmd);
+                            throw new ApplicationException(String.Format(DalneLin.WARN_CmdFailed, cmd));
                         }
-                        sw.WriteLine("WARN: process stderr for {0}:\n<<<{1}\n>>>", cmd, stderr);
                     }
+                } while (!process.WaitForExit(1000));
+
+                log.DebugFormat("External process has exited");
+
+                if (process.ExitCode == 0)
+                {
+                    log.DebugFormat("Completed {0} successfully", cmd);
+                }
+                else
+                {
+                    log.FatalFormat(DalneLin.WARN_CmdFailed, cmd);
+                    returnCode = process.ExitCode;
                 }
 
-                catch (Exception errX)
+                //
+                // Inspect the stdout, stderr to allow logging to record those values when DEBUG is enabled.
+
+                using (StringWriter sw = new StringWriter())
                 {
-                    log.DebugFormat("Exception while scanning stderr: {0}", errX.Message);
+                    string output = "";
+
+                    bool wroteAString = false;
+                    try
+                    {
+                        output = stdoutReader.Result;
+                        if (output.Length > 0)
+                        {
+                            sw.Write("stdout from process {0}:\n<<<\n{1}\n>>>", cmd, output);
+                            wroteAString = true;
+                        }
+                        else
+                        {
+                            sw.Write("No output found on stdout");
+                        }
+                    }
+                    catch (Exception outX)
+                    {
+                        sw.WriteLine("... Incomplete due to error while scanning ...\n>>>");
+                        log.ErrorFormat("Exception while scanning stdout: {0}", outX.Message);
+                    }
+                    try
+                    {
+                        string stderr = stderrReader.Result;
+                        if (stderr.Length > 0)
+                        {
+                            if (wroteAString)
+                            {
+                                sw.WriteLine();
+                            }
+                            sw.WriteLine("WARN: process stderr for {0}:\n<<<{1}\n>>>", cmd, stderr);
+                        }
+                    }
+
+                    catch (Exception errX)
+                    {
+                        log.DebugFormat("Exception while scanning stderr: {0}", errX.Message);
+                    }
+                    string s = sw.ToString();
+                    if (s.Length > 0)
+                    {
+                        log.Debug(s);
+                    }
                 }
-                string s = sw.ToString();
-                if (s.Length > 0)
-                {
-                    log.Debug(s);
-                }
+                return returnCode;
             }
-            return returnCode;
         }
 
         private const int SEM_FAILCRITICALERRORS = 0x0001;
