@@ -84,7 +84,7 @@ namespace Obrefen.CalveLor.BackupRestore
         private FrameworkResources res;
 
         // If we're told not to execute, we can set this to false
-        private bool continueExecuting = true;
+        private volatile bool continueExecuting = true;
 
         #region Singleton object
 
@@ -247,7 +247,7 @@ namespace Obrefen.CalveLor.BackupRestore
             try
             {
                 string currentVersionLocation = Assembly.GetExecutingAssembly().Location;
-                DateTime buildDate = File.GetLastWriteTime(currentVersionLocation);
+                DateTime buildDate = File.GetLastWriteTimeUtc(currentVersionLocation);
                 string dateFragment = buildDate.ToString("yyyy-MM-ddTHH:mm:ssZ");
                 // Log the version information to track who's updating with what.
                 log.InfoFormat("Backup/Restore version info: {0}/{1}", dateFragment, InternalVersion);
@@ -352,8 +352,11 @@ namespace Obrefen.CalveLor.BackupRestore
             {
                 IExecutionContext executor = GetExecutionContext(actualSettings);
 
-                // Notify that we're ready for an execution
-                continueExecuting = monitor.StepCompleted(0, actions.Count, 0, null, null);
+                // Notify that we're ready for an execution; a Cancel already requested stands
+                if (!monitor.StepCompleted(0, actions.Count, 0, null, null))
+                {
+                    continueExecuting = false;
+                }
 
                 for (int step = 0; step < actions.Count && continueExecuting; step++) 
                 {

@@ -35,7 +35,6 @@ namespace Obrefen.CalveLor.BackupRestore
             if (!settings.ContainsKey("rootDir"))
             {
                 RootDirectory = FileUtility.GetExecutingDirectory();
-                AssemblyArea = Path.Combine(RootDirectory, "assembly");
             }
             if (!settings.ContainsKey("tempDir"))
             {
@@ -287,9 +286,9 @@ namespace Obrefen.CalveLor.BackupRestore
             foreach (var singleCmd in commands)
             {
                 if (string.IsNullOrEmpty(singleCmd)) continue;
-                if (Plugins.ContainsKey(singleCmd))
+                if (Plugins.ContainsKey(singleCmd.Trim()))
                 {
-                    var plugin = GetActionForPlugin(singleCmd);
+                    var plugin = GetActionForPlugin(singleCmd.Trim());
                     actions.Add(CreatePluginActionInternal(moduleName, moduleDataAssemblyArea, plugin));
                 }
                 else
@@ -421,10 +420,10 @@ namespace Obrefen.CalveLor.BackupRestore
             if (settings == null)
                   return cmd;
             string interp = cmd.Trim();
-            foreach (var key in Settings.Keys)
+            foreach (var key in settings.Keys)
             {
                 var interp_key = string.Format("${{{0}}}", key);
-                var interp_val = Settings[key];
+                var interp_val = settings[key];
                 interp = interp.Replace(interp_key, interp_val);
             }
             return interp;

@@ -62,7 +62,7 @@ namespace Obrefen.CalveLor.BackupRestore
                   {"verifyInventory", GetFD(2, DoVerifyInventory)},
                   {"version", GetFD(1, (v, ignore) => { MakeInventoryEntry("Version", v); })},
                   {"fail", GetFD(1, (m, ignore) => { MakeActivityLogEntry("Script error: {0}", m) ; lastStdErr = m; throw new ApplicationException(m); })},
-                  {"warn", GetFD(1, (m, ignore) => { MakeActivityLogEntry("Script warning: {0}", m) ; lastStdErr = m; Failed = CompletionStatus.CompletedWithWarnings; })}
+                  {"warn", GetFD(1, (m, ignore) => { log.Warn(MakeActivityLogEntry("Script warning: {0}", m)) ; lastStdErr = m; Failed = CompletionStatus.CompletedWithWarnings; })}
             };
         }
         public BaseExecutionContext(ConfigSettings settings)
@@ -104,7 +104,7 @@ namespace Obrefen.CalveLor.BackupRestore
                 var funcDesc = commands[cmd];
                 if (funcDesc.ArgCount > 0 && args.Length < 1)
                 {
-                    MakeActivityLogEntry("Invalid call to {0} - no arguments supplied", cmd);
+                    log.Fatal(MakeActivityLogEntry("Invalid call to {0} - no arguments supplied", cmd));
                     Failed = CompletionStatus.CompletedWithErrors;
                 }
                 else if (funcDesc.ArgCount == 0)

@@ -240,7 +240,7 @@ namespace Obrefen.CalveLor.BackupRestore
             }
             else
             {
-                startInfo.FileName = cmd;
+                startInfo.FileName = sPath;
                 startInfo.Arguments = string.Join(" ", args);
             }
             startInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -259,115 +259,117 @@ namespace Obrefen.CalveLor.BackupRestore
             int oldSetting = SetErrorMode(SEM_FAILCRITICALERRORS);
             log.Debug("SetErrorMode(3)");
             
-            Process proc = new Process();
-            proc.StartInfo = startInfo;
-            try
+            using (Process proc = new Process())
             {
-                log.InfoFormat("External process started");
-                proc.Start();
-                log.InfoFormat("  External process hand-off completed");
-            }
-            catch (System.ComponentModel.Win32Exception e1)
-            {
-                MakeInventoryEntry("ERROR","Unable to find external command {0}: {1} ({2}).  Remaining commands not executed.", cmd, e1.GetType().FullName, e1.Message);
-                log.DebugFormat("Unable to start or find command {0}{2}----------{2}{1}{2}----------", e1.Message,
-                    e1.StackTrace, Environment.NewLine);
-                log.FatalFormat(res.ErrorMsg_UnknownCommand, cmd, e1.Message);
-                Failed = CompletionStatus.CompletedWithWarnings;
-                SetErrorMode(oldSetting);
-                return;
-            }
-            finally
-            {
-                SetErrorMode(oldSetting);
-            }
-
-            Stopwatch watch = new Stopwatch();
-            watch.Start();
-            StringWriter sw = new StringWriter();
-            // Work around off by one bug in wait mechanism -- always look at the results we have one time
-            // before exiting the WaitForExit loop.  Peek is insufficient.  Ergo the WaitForExit(1000) with
-            // the do-while construct below.  Both outputs are read while the process runs, so that
-            // neither pipe fills up and the loop keeps its watch on the time.
-            var stdOutReader = proc.StandardOutput.ReadToEndAsync();
-            var stdErrReader = proc.StandardError.ReadToEndAsync();
-            lastStdErr = string.Empty;
-            int maxMinutes = 24 * 60;   // A whole day will suffice, even for half Tb of files
-            do
-            {
-                log.DebugFormat("Checking on external process");
-                if (proc.HasExited) break;
-                System.Threading.Thread.Sleep(500);
-                if (AbortCheck() || watch.Elapsed.TotalMinutes > maxMinutes)
+                proc.StartInfo = startInfo;
+                try
                 {
-                    MakeInventoryEntry("ERROR", "Command {0} aborted", cmd);
-                    proc.Kill();
-                    log.FatalFormat(res.ErrorMsg_ExternalCommandTimedOut, cmd);
-                    MakeInventoryEntry("ERROR", "{0} timed out or failed with exit = {1}", cmd, proc.ExitCode);
-                    Failed = CompletionStatus.CompletedWithErrors;
-                    throw new ApplicationException(string.Format(res.ErrorMsg_ExternalCommandTimedOut, cmd));
+                    log.InfoFormat("External process started");
+                    proc.Start();
+                    log.InfoFormat("  External process hand-off completed");
                 }
-            } while (! proc.WaitForExit(1000));
+                catch (System.ComponentModel.Win32Exception e1)
+                {
+                    MakeInventoryEntry("ERROR","Unable to find external command {0}: {1} ({2}).  Remaining commands not executed.", cmd, e1.GetType().FullName, e1.Message);
+                    log.DebugFormat("Unable to start or find command {0}{2}----------{2}{1}{2}----------", e1.Message,
+                        e1.StackTrace, Environment.NewLine);
+                    log.FatalFormat(res.ErrorMsg_UnknownCommand, cmd, e1.Message);
+                    Failed = CompletionStatus.CompletedWithWarnings;
+                    SetErrorMode(oldSetting);
+                    return;
+                }
+                finally
+                {
+                    SetErrorMode(oldSetting);
+                }
+
+                Stopwatch watch = new Stopwatch();
+                watch.Start();
+                StringWriter sw = new StringWriter();
+                // Work around off by one bug in wait mechanism -- always look at the results we have one time
+                // before exiting the WaitForExit loop.  Peek is insufficient.  Ergo the WaitForExit(1000) with
+                // the do-while construct below.  Both outputs are read while the process runs, so that
+                // neither pipe fills up and the loop keeps its watch on the time.
+                var stdOutReader = proc.StandardOutput.ReadToEndAsync();
+                var stdErrReader = proc.StandardError.ReadToEndAsync();
+                lastStdErr = string.Empty;
+                int maxMinutes = 24 * 60;   // A whole day will suffice, even for half Tb of files
+                do
+                {
+                    log.DebugFormat("Checking on external process");
+                    if (proc.HasExited) break;
+                    System.Threading.Thread.Sleep(500);
+                    if (AbortCheck() || watch.Elapsed.TotalMinutes > maxMinutes)
+                    {
+                        MakeInventoryEntry("ERROR", "Command {0} aborted", cmd);
+                        proc.Kill();
+                        log.FatalFormat(res.ErrorMsg_ExternalCommandTimedOut, cmd);
+                        MakeInventoryEntry("ERROR", "{0} timed out or failed with exit = {1}", cmd, proc.ExitCode);
+                        Failed = CompletionStatus.CompletedWithErrors;
+                        throw new ApplicationException(string.Format(res.ErrorMsg_ExternalCommandTimedOut, cmd));
+                    }
+                } while (! proc.WaitForExit(1000));
             
-            log.DebugFormat("External process has exited");
-            lastStdOut = stdOutReader.Result;
-            lastResult = proc.ExitCode;
-            if (proc.ExitCode == 0)
-            {
-                log.DebugFormat("Completed {0} successfully", cmd);
-            }
-            else
-            {
-                log.FatalFormat(res.ErrorMsg_ExternalCommandFailed, cmd, proc.ExitCode);
-                MakeInventoryEntry("ERROR", res.ErrorMsg_ExternalCommandFailed, cmd, proc.ExitCode);
-                Failed = CompletionStatus.CompletedWithWarnings;
-            }
-
-            bool appendNewline = false;
-            try
-            {
-                if (lastStdOut.Length > 0)
+                log.DebugFormat("External process has exited");
+                lastStdOut = stdOutReader.Result;
+                lastResult = proc.ExitCode;
+                if (proc.ExitCode == 0)
                 {
-                    sw.Write("stdout from process {0}:{2}<<<{2}{1}{2}>>>",
-                         cmd, lastStdOut, Environment.NewLine);
-                    appendNewline = true;
+                    log.DebugFormat("Completed {0} successfully", cmd);
                 }
-            }
-            catch (Exception e)
-            {
-                sw.WriteLine("... Incomplete due to error while scanning ...{0}>>>", Environment.NewLine);
-                MakeInventoryEntry("WARN", "stdout for process may not have been captured.  See log for details");
-                log.ErrorFormat("Exception while scanning stdout: {0}", e.Message);
-            }
-
-            try
-            {
-                lastStdErr = stdErrReader.Result;
-                if (lastStdErr.Length > 0)
+                else
                 {
-                    if (appendNewline) sw.WriteLine();
-                    sw.WriteLine("WARN: process stderr for {0}:{2}<<<{2}{1}{2}>>>", 
-                        cmd, lastStdErr, Environment.NewLine);
-                }
-                else if (proc.ExitCode != 0)
-                {
-                    log.Error("Returning error, but nothing written to stderr");
+                    log.FatalFormat(res.ErrorMsg_ExternalCommandFailed, cmd, proc.ExitCode);
+                    MakeInventoryEntry("ERROR", res.ErrorMsg_ExternalCommandFailed, cmd, proc.ExitCode);
+                    Failed = CompletionStatus.CompletedWithWarnings;
                 }
 
-            }
-            catch (Exception e)
-            {
-                log.DebugFormat("Exception while scanning stderr: {0}", e.Message);
-            }
-
-            string s = sw.ToString();
-            if (s.Length > 0)
-            {
-                log.Debug(s);
-                MakeInventoryEntry("INFO", s);
-                if (! string.IsNullOrEmpty(lastStdErr))
+                bool appendNewline = false;
+                try
                 {
-                    log.Fatal(lastStdErr);
+                    if (lastStdOut.Length > 0)
+                    {
+                        sw.Write("stdout from process {0}:{2}<<<{2}{1}{2}>>>",
+                             cmd, lastStdOut, Environment.NewLine);
+                        appendNewline = true;
+                    }
+                }
+                catch (Exception e)
+                {
+                    sw.WriteLine("... Incomplete due to error while scanning ...{0}>>>", Environment.NewLine);
+                    MakeInventoryEntry("WARN", "stdout for process may not have been captured.  See log for details");
+                    log.ErrorFormat("Exception while scanning stdout: {0}", e.Message);
+                }
+
+                try
+                {
+                    lastStdErr = stdErrReader.Result;
+                    if (lastStdErr.Length > 0)
+                    {
+                        if (appendNewline) sw.WriteLine();
+                        sw.WriteLine("WARN: process stderr for {0}:{2}<<<{2}{1}{2}>>>", 
+                            cmd, lastStdErr, Environment.NewLine);
+                    }
+                    else if (proc.ExitCode != 0)
+                    {
+                        log.Error("Returning error, but nothing written to stderr");
+                    }
+
+                }
+                catch (Exception e)
+                {
+                    log.DebugFormat("Exception while scanning stderr: {0}", e.Message);
+                }
+
+                string s = sw.ToString();
+                if (s.Length > 0)
+                {
+                    log.Debug(s);
+                    MakeInventoryEntry("INFO", s);
+                    if (! string.IsNullOrEmpty(lastStdErr))
+                    {
+                        log.Fatal(lastStdErr);
+                    }
                 }
             }
         }
