@@ -87,6 +87,7 @@ namespace com.obrefen.comm
 		public StringCollection send( String host, int port,
 			StringCollection parameters, ArrayList encode ) {
 			//  Connect to host
+			Socket sock = null;
 			try {
 				if( encode == null )
 					encode = new ArrayList();
@@ -97,7 +98,7 @@ namespace com.obrefen.comm
 				else
 					dest = IPAddress.Parse(host);
 				IPEndPoint endpoint = new IPEndPoint( dest, port );
-				Socket sock = new Socket(endpoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp );
+				sock = new Socket(endpoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp );
 				sock.Connect( endpoint );
 			
 				//  Send the time in the first parameter, and mention the
@@ -139,8 +140,11 @@ namespace com.obrefen.comm
 			} catch( Exception e ) {
 				Console.Out.WriteLine( "Exception in send(): " + e );
 				Console.Out.WriteLine(e.StackTrace);
+				if( sock != null )
+					sock.Close();
+				//  the caller learns that no result came back, and why
+				throw new XSerializationException( "send() to " + host + ":" + port + " failed: " + e.Message, e );
 			}
-			return null;
 		}
 		
 		/// <summary>
@@ -180,7 +184,8 @@ namespace com.obrefen.comm
 		/// </summary>
 		private void run() {
 			//  start listening for connections
-			while( callback != null ) {
+			CommunicationsChannelCallback receiver;
+			while( (receiver = callback) != null ) {
 				Socket request;
 				try {
 					serverSocket.Listen(1);
@@ -190,7 +195,7 @@ namespace com.obrefen.comm
 				}
 				
 				//  process request
-				processRequest( request );
+				processRequest( request, receiver );
 			}
 			try {
 				serverSocket.Close();
@@ -200,7 +205,7 @@ namespace com.obrefen.comm
 		/// <summary>
 		///  Processes a single request.
 		/// </summary>
-		private void processRequest( Socket request ) {
+		private void processRequest( Socket request, CommunicationsChannelCallback receiver ) {
 			try {
 				//  read the stamp
 				String time = readLine(request);
@@ -215,7 +220,7 @@ namespace com.obrefen.comm
 				}
 				
 				//  now process
-				StringCollection result =  callback.receive( v, reqTime );
+				StringCollection result =  receiver.receive( v, reqTime );
 				
 				//  and return the result:
 				println( time, request );
@@ -235,6 +240,7 @@ namespace com.obrefen.comm
 			} catch( Exception e ) {
 				Console.Out.WriteLine( "Exception: " + e );
 				Console.Out.WriteLine(e.StackTrace);
+				request.Close();
 			}
 		}
 		

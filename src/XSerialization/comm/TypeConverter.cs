@@ -83,6 +83,9 @@ namespace com.obrefen.comm
 			add(typeof (object), "java.lang.Object;");
 			add(typeof (string), "java.lang.String;");
 			add(typeof (Hashtable), "java.util.HashMap;");
+			add(typeof (object), "java.lang.Object+");
+			add(typeof (string), "java.lang.String+");
+			add(typeof (Hashtable), "java.util.HashMap+");
 
 			// Save collection of built-in types so we can exclude them when
 			// printing out the type list (user defined only).  
@@ -100,7 +103,8 @@ namespace com.obrefen.comm
 		/// <param name="tag"></param>
 		private static void add(Type nonPrimitiveType, string tag)
 		{
-			typeFullNameToTag[nonPrimitiveType.FullName] = tag;
+			// a wrapped tag (ending in "+") is kept apart from the plain one
+			typeFullNameToTag[nonPrimitiveType.FullName + (tag.EndsWith("+") ? "+" : "")] = tag;
 			tagToType[tag] = nonPrimitiveType;
 		}
 
@@ -113,7 +117,7 @@ namespace com.obrefen.comm
 			// different Tags to the dictionary.
 			add(primitiveType, tag);
 			string primTag = tag + "+";
-			tagToType[primTag] = primitiveType;
+			add(primitiveType, primTag);
 		}
 
 		private static StringDictionary initSpecialPackagesToNamespaces()
@@ -178,7 +182,7 @@ namespace com.obrefen.comm
 			{
 				typeName = NULL_TAG;  // C# "null" means Java "null"
 			}
-			else if ((typeName = (string)typeFullNameToTag[type.FullName]) == null)
+			else if ((typeName = (string)typeFullNameToTag[type.FullName + (wrap ? "+" : "")]) == null)
 			{
 				if (type.IsArray)
 				{
@@ -212,6 +216,7 @@ namespace com.obrefen.comm
 						}
 					}
 
+					typeName = typeName.Replace('+', '$'); // a nested type's Java name
 					typeName += (wrap ? "+" : ";");
 				}
 
