@@ -32,9 +32,10 @@ namespace Obrefen.CalveLor.JMFService.Identity
 				try
 				{
 					UserPrincipal user = UserPrincipal.Current;
-					GroupPrincipal administrators = GroupPrincipal.FindByIdentity(context, "Administrators");
-					GroupPrincipal backupOperators = GroupPrincipal.FindByIdentity(context, "Backup Operators");
-					if (user.IsMemberOf(administrators) || user.IsMemberOf(backupOperators))
+					// The built-in groups by their well-known SIDs: their names are localized
+					GroupPrincipal administrators = GroupPrincipal.FindByIdentity(context, IdentityType.Sid, "S-1-5-32-544");
+					GroupPrincipal backupOperators = GroupPrincipal.FindByIdentity(context, IdentityType.Sid, "S-1-5-32-551");
+					if ((administrators != null && user.IsMemberOf(administrators)) || (backupOperators != null && user.IsMemberOf(backupOperators)))
 					{
 						isAdmin = true;
 					}
