@@ -14,7 +14,7 @@ namespace com.obrefen.basic.security
 	  public BasicPermission(String name) : base (name)
 	  {
 	    if (name==null)
-	      throw new ArgumentNullException("name can't be null","name");
+	      throw new ArgumentNullException("name","name can't be null");
 
 	    int len = name.Length;
 

@@ -146,7 +146,7 @@ namespace com.obrefen.basic.security
         public override void add(Permission permission)
         {
             lock(this){
-                permsMap.Add(permission, permission);
+                permsMap[permission] = permission;
             }
         }
 
