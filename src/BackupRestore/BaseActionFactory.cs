@@ -286,14 +286,15 @@ namespace Obrefen.CalveLor.BackupRestore
             foreach (var singleCmd in commands)
             {
                 if (string.IsNullOrEmpty(singleCmd)) continue;
-                if (Plugins.ContainsKey(singleCmd.Trim()))
+                var trimmedCmd = singleCmd.Trim();
+                if (Plugins.ContainsKey(trimmedCmd))
                 {
-                    var plugin = GetActionForPlugin(singleCmd.Trim());
+                    var plugin = GetActionForPlugin(trimmedCmd);
                     actions.Add(CreatePluginActionInternal(moduleName, moduleDataAssemblyArea, plugin));
                 }
                 else
                 {
-                    actions.Add(CreateActionInternal(moduleName, singleCmd.Trim(), isInternal));
+                    actions.Add(CreateActionInternal(moduleName, trimmedCmd, isInternal));
                 }
             }
             return actions;
